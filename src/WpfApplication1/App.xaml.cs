@@ -1,0 +1,7 @@
+namespace WpfApplication1 {
+    using System.Windows;
+    
+    
+    public partial class App : System.Windows.Application {
+    }
+}
