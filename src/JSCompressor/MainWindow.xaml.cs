@@ -253,6 +253,9 @@ namespace JSCompressor
                 // Result blocks until the error stream is closed, so both outputs are complete
                 // before they are shown.
                 string errors = errorReader.Result;
+                // The process has closed its streams; wait for it to exit and release its handle.
+                cmd.WaitForExit();
+                cmd.Dispose();
 
                 ow.Dispatcher.Invoke(new Action(() =>
                 {
