@@ -231,19 +231,19 @@ namespace JSCompressor
 
                 args += " --js_output_file \"" + compressFile + "\"";
 
-                ProcessStartInfo process = new ProcessStartInfo("java", args);
-                process.RedirectStandardOutput = true;
-                process.RedirectStandardError = true;
+                ProcessStartInfo startInfo = new ProcessStartInfo("java", args);
+                startInfo.RedirectStandardOutput = true;
+                startInfo.RedirectStandardError = true;
                 // Redirecting the streams requires UseShellExecute to be false.
-                process.UseShellExecute = false;
-                process.CreateNoWindow = true;
+                startInfo.UseShellExecute = false;
+                startInfo.CreateNoWindow = true;
 
                 ow.Dispatcher.Invoke(new Action(() => {
                     ow.addTextLine("Closure-Compiler ready. Initiating...");
                 }), DispatcherPriority.ApplicationIdle);
 
                 Process cmd = new Process();
-                cmd.StartInfo = process;
+                cmd.StartInfo = startInfo;
                 cmd.Start();
 
                 // Standard error is drained on another task while standard output is read here. If
